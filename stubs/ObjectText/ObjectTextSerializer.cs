@@ -16,16 +16,20 @@ namespace Halfling.Serialization.ObjectText {
 
     /// <summary>T is string, bool (any case), another convertible type, or List&lt;string&gt;.</summary>
     public T ReadFromPath<T>(IOTNode node, string path) {
-      var found = OTPath.Resolve((OTNode)node, path)
-        ?? throw new SerializationException($"Nothing at '{path}' from '{((OTNode)node).NodePath}' in '{((OTNode)node).FileRoot.FilePath}'.");
+      return Read<T>(OTPath.Resolve((OTNode)node, path)
+        ?? throw new SerializationException($"Nothing at '{path}' from '{((OTNode)node).NodePath}' in '{((OTNode)node).FileRoot.FilePath}'."), path);
+    }
+
+    public T ReadOptionalFromPath<T>(IOTNode node, string path, T defaultValue) {
+      var found = OTPath.Resolve((OTNode)node, path);
+      return found == null ? defaultValue : Read<T>(found, path);
+    }
+
+    private static T Read<T>(OTNode found, string path) {
       found = OTPath.Deref(found);
       if (typeof(T) == typeof(List<string>) && found is OTListNode list)
         return (T)(object)list.Items.Select(item => ValueOf(OTPath.Deref(item), path)).ToList();
       return (T)System.Convert.ChangeType(ValueOf(found, path), typeof(T), CultureInfo.InvariantCulture);
-    }
-
-    public T ReadOptionalFromPath<T>(IOTNode node, string path, T defaultValue) {
-      return OTPath.Resolve((OTNode)node, path) == null ? defaultValue : ReadFromPath<T>(node, path);
     }
 
     /// <summary>
