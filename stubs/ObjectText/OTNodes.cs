@@ -101,6 +101,8 @@ namespace Halfling.ObjectText {
 
     internal OTNode FindOwn(string name) => Items.Find(item => item.Name == name);
 
+    internal SerializationException NoMember(string name) => new SerializationException($"'{NodePath}' in '{FileRoot?.FilePath}' has no member '{name}'.");
+
     internal OTNode Find(string name) => FindOwn(name) ?? Bases.Select(b => b.Find(name)).FirstOrDefault(found => found != null);
 
     internal override void WriteValue(StringBuilder sb) {
@@ -184,8 +186,7 @@ namespace Halfling.ObjectText {
 
     public int Count => _owner.Items.Count;
 
-    public T this[string name] => (T)(IOTNode)_owner.FindOwn(name)
-      ?? throw new SerializationException($"'{_owner.NodePath}' in '{_owner.FileRoot?.FilePath}' has no member '{name}'.");
+    public T this[string name] => (T)(IOTNode)_owner.FindOwn(name) ?? throw _owner.NoMember(name);
 
     public bool Contains(string name) => _owner.FindOwn(name) != null;
 
@@ -216,8 +217,7 @@ namespace Halfling.ObjectText {
     public OTLocalChildren<IOTGroupedNode> LocalChildren => new OTLocalChildren<IOTGroupedNode>(this);
 
     /// <summary>An own or inherited member.</summary>
-    public IOTGroupedNode this[string name] => (IOTGroupedNode)Find(name)
-      ?? throw new SerializationException($"'{NodePath}' in '{FileRoot.FilePath}' has no member '{name}'.");
+    public IOTGroupedNode this[string name] => (IOTGroupedNode)Find(name) ?? throw NoMember(name);
 
     public bool Contains(string name) => Find(name) != null;
 

@@ -22,7 +22,7 @@ namespace Halfling.ObjectText {
 
       string[] segments = path.Split('/', System.StringSplitOptions.RemoveEmptyEntries);
       for (int i = 0; i < segments.Length && node != null; i++) {
-        if (node is OTReferenceNode reference) node = (OTNode)reference.FindFinalTarget();
+        node = Deref(node);
         if (segments[i] == "..") node = node.Container;
         else if (segments[i] == "^" && node is OTContainerNode holder && i + 1 < segments.Length && int.TryParse(segments[i + 1], out int baseIndex)) {
           i++;

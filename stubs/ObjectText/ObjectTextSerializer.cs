@@ -41,7 +41,7 @@ namespace Halfling.Serialization.ObjectText {
       var group = (OTContainerNode)(slash < 0 ? node : OTPath.Deref(OTPath.Resolve((OTNode)node, path.Substring(0, slash))
         ?? throw new SerializationException($"Nothing at '{path}' in '{((OTNode)node).FileRoot.FilePath}'.")));
       string name = path.Substring(slash + 1);
-      string text = value is IEnumerable<string> items && !(value is string)
+      string text = value is IEnumerable<string> items
         ? "[" + string.Join(", ", items.Select(OTParser.Quote)) + "]"
         : value is string s ? OTParser.Quote(s)
         : value is bool b ? (b ? "true" : "false")
