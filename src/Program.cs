@@ -100,6 +100,9 @@ namespace CosmoteerModUpgrader {
     /// to "C:/Mods/MyMod_upgraded".
     /// </summary>
     private static void CopyModFolder(ref string modPath, out string modFile) {
+      // A trailing separator would leave the folder name empty, so it is removed first.
+      modPath = Path.TrimEndingDirectorySeparator(modPath);
+
       // copy whole folder
       string modFolder = Path.GetFileName(modPath);
       string modParentPath = Path.GetDirectoryName(modPath);
@@ -197,7 +200,6 @@ namespace CosmoteerModUpgrader {
       _Replace("Ships/ai.txt", "ai/ai.txt", false);
       _Replace("Effects/effect_prefabs.txt", "common_effects/common_effects.txt", false);
       _Replace("Effects/Particles/Misc", "common_effects/particles", false);
-      _Replace("Effects/Particles/Explosions", "common_effects/explosions", false);
       _Replace("Effects/Particles/Dead", "crew/particles", false);
       _Replace("Effects/Particles/Fire", "fire/particles", false);
       _Replace("Gui/editor groups.txt", "gui/game/designer/editor_groups.txt", false);
@@ -333,7 +335,7 @@ namespace CosmoteerModUpgrader {
       _Replace("Effects/Particles/Cannons/med_cannon_smoke.txt", "ships/terran/cannon_med/particles/cannon_smoke_med.txt", false);
       _Replace("Effects/Particles/Defenses/point_defense_shoot.png", "ships/terran/point_defense/particles/point_defense_shoot.png", false);
       _Replace("Effects/Particles/Defenses/point_defense_shoot.txt", "ships/terran/point_defense/particles/point_defense_shoot.txt", false);
-      _Replace("Effects/Particles/Defenses/point_defense_clink.png", "shots/pd_shot/particles/pd_shot_clink.txt", false);
+      _Replace("Effects/Particles/Defenses/point_defense_clink.png", "shots/pd_shot/particles/pd_shot_clink.png", false);
       _Replace("Effects/Particles/Electro/electro_bolt_discharge.png", "shots/electro_bolt/particles/electro_bolt_discharge.png", false);
       _Replace("Effects/Particles/Electro/electro_bolt_hit.png", "shots/electro_bolt/particles/electro_bolt_hit.png", false);
       _Replace("Effects/Particles/Electro/electro_bolt_shoot.png", "ships/terran/electro_bolter/particles/electro_bolter_shoot.png", false);
@@ -341,7 +343,7 @@ namespace CosmoteerModUpgrader {
       _Replace("Effects/Particles/Electro/electro_bolt_flash.txt", "shots/electro_bolt/particles/electro_bolt_flash.txt", false);
       _Replace("Effects/Particles/Electro/electro_bolt_hit.txt", "shots/electro_bolt/particles/electro_bolt_hit.txt", false);
       _Replace("Effects/Particles/Electro/electro_bolt_hit_struct.txt", "shots/electro_bolt/particles/electro_bolt_hit_struct.txt", false);
-      _Replace("Effects/Particles/Electro/electro_bolt_shot_glow.txt", "shots/electro_bolt/particles/electro_bolt_show_glow.txt", false);
+      _Replace("Effects/Particles/Electro/electro_bolt_shot_glow.txt", "shots/electro_bolt/particles/electro_bolt_shot_glow.txt", false);
       _Replace("Effects/Particles/Electro/electro_bolt_sparks.txt", "shots/electro_bolt/particles/electro_bolt_sparks.txt", false);
       _Replace("Effects/Particles/Electro/electro_bolt_shoot.txt", "ships/terran/electro_bolter/particles/electro_bolter_shoot.txt", false);
       _Replace("Effects/Particles/Explosions/reactor_explode.png", "ships/terran/reactor_small/particles/reactor_explode.png", false);
@@ -349,18 +351,21 @@ namespace CosmoteerModUpgrader {
       _Replace("Effects/Particles/Explosions/reactor_explode.txt", "ships/terran/reactor_small/particles/reactor_explode.txt", false);
       _Replace("Effects/Particles/Explosions/reactor_explode_flash.txt", "ships/terran/reactor_small/particles/reactor_explode_flash.txt", false);
       _Replace("Effects/Particles/Explosions/reactor_shockwave.txt", "ships/terran/reactor_small/particles/reactor_shockwave.txt", false);
+      // The rest of the explosions folder moves as a whole. This comes after the files above so
+      // that their old paths still match.
+      _Replace("Effects/Particles/Explosions", "common_effects/particles/explosions", false);
       _Replace("Effects/Particles/Lasers/ion_beam_emit_sparks.txt", "shots/ion_beam/particles/ion_beam_emit_sparks.txt", false);
       _Replace("Effects/Particles/Lasers/ion_beam_hit.png", "shots/ion_beam/particles/ion_beam_hit.png", false);
       _Replace("Effects/Particles/Lasers/ion_beam_hit.txt", "shots/ion_beam/particles/ion_beam_hit.txt", false);
       _Replace("Effects/Particles/Lasers/ion_beam_hit_flash.txt", "shots/ion_beam/particles/ion_beam_hit_flash.txt", false);
       _Replace("Effects/Particles/Lasers/ion_beam_hit_sparks.txt", "shots/ion_beam/particles/ion_beam_hit_sparks.txt", false);
       _Replace("Effects/Particles/Lasers/ion_beam_hit_struct.txt", "shots/ion_beam/particles/ion_beam_hit_struct.txt", false);
-      _Replace("Effects/Particles/Lasers/small_laser_flash.txt", "shots/laser_bolt/particles/small_laser_flash.txt", false);
-      _Replace("Effects/Particles/Lasers/small_laser_hit.png", "shots/laser_bolt/particles/small_laser_hit.png", false);
-      _Replace("Effects/Particles/Lasers/small_laser_hit.txt", "shots/laser_bolt/particles/small_laser_hit.txt", false);
-      _Replace("Effects/Particles/Lasers/small_laser_hit_struct.txt", "shots/laser_bolt/particles/small_laser_hit_struct.txt", false);
-      _Replace("Effects/Particles/Lasers/small_laser_shot_glow.txt", "shots/laser_bolt/particles/small_laser_shot_glow.txt", false);
-      _Replace("Effects/Particles/Lasers/small_laser_sparks.txt", "shots/laser_bolt/particles/small_laser_sparks.txt", false);
+      _Replace("Effects/Particles/Lasers/small_laser_flash.txt", "shots/laser_bolt/particles/laser_bolt_flash.txt", false);
+      _Replace("Effects/Particles/Lasers/small_laser_hit.png", "shots/laser_bolt/particles/laser_bolt_hit.png", false);
+      _Replace("Effects/Particles/Lasers/small_laser_hit.txt", "shots/laser_bolt/particles/laser_bolt_hit.txt", false);
+      _Replace("Effects/Particles/Lasers/small_laser_hit_struct.txt", "shots/laser_bolt/particles/laser_bolt_hit_struct.txt", false);
+      _Replace("Effects/Particles/Lasers/small_laser_shot_glow.txt", "shots/laser_bolt/particles/laser_bolt_glow.txt", false);
+      _Replace("Effects/Particles/Lasers/small_laser_sparks.txt", "shots/laser_bolt/particles/laser_bolt_sparks.txt", false);
       _Replace("Effects/Particles/Lasers/small_laser_shoot.txt", "ships/terran/laser_blaster/particles/laser_blaster_shoot.txt", false);
       _Replace("Effects/Particles/Lasers/small_laser_shoot.png", "ships/terran/laser_blaster/particles/laser_blaster_shoot.png", false);
       _Replace("Effects/Particles/Missiles/missile_flash.txt", "shots/missile/particles/missile_flash.txt", false);

@@ -20,6 +20,8 @@ namespace CosmoteerModUpgrader.Tests {
       string cannon = _mod.Text("parts/cannon/cannon.txt");
       Assert.Contains("Texture = \"./Data/ships/terran/cannon_large/batteries3.png\"", cannon);
       Assert.Contains("Texture = \"./Data/common_effects/particles/spark.png\"", cannon);
+      // Explosion files mapped one by one go before the folder they were in.
+      Assert.Contains("HitEffects = [&<./Data/ships/terran/reactor_small/particles/reactor_explode.txt>, &<./Data/common_effects/particles/explosions/struct_explode.txt>]", cannon);
       Assert.Contains("FirstCrewJobPriority = &/PRIORITIES/Weapon_Crew/First", cannon);
       Assert.Contains("NameKey = \"Parts/CrewQuartersSmall\"", _mod.Text("parts/bunk/bunk.txt"));
       Assert.Contains("Part : <./Data/ships/base_part.txt>/Part", _mod.Text("parts/bunk/bunk_base.txt"));

@@ -12,11 +12,13 @@ namespace CosmoteerModUpgrader.Tests {
     [Fact]
     public void InTheGameFolderItAsksOnlyForTheMod() {
       string mod = Upgrader.CopySample();
-      var (output, error) = Upgrader.Run(Upgrader.Game, $"{mod}\nauthor\nsample\n");
+      // Typed with a trailing separator, the copy is still the folder's sibling.
+      var (output, error) = Upgrader.Run(Upgrader.Game, $"{mod}{Path.DirectorySeparatorChar}\nauthor\nsample\n");
       Assert.DoesNotContain(AskGame, output);
       Assert.Contains(AskMod, output);
       Assert.EndsWith("Mod upgrade finished!\n", output);
       Assert.Equal("", error);
+      Assert.True(File.Exists(mod + "_upgraded/mod.txt"));
     }
 
     [Fact]
