@@ -199,7 +199,7 @@ namespace Halfling.ObjectText {
 
     public bool Remove(IOTNode node) => _owner.RemoveAt(IndexOf(node));
 
-    public bool Remove(string name) => _owner.RemoveAt(_owner.Items.IndexOf(_owner.FindOwn(name)));
+    public bool Remove(string name) => Remove(_owner.FindOwn(name));
 
     public void Clear() => _owner.Clear();
 
