@@ -740,7 +740,7 @@ namespace CosmoteerModUpgrader {
                 Console.WriteLine("Upgrading doors...");
                 foreach (IOTListedNode nextDoorNode in (OTListNode)action["ManyToAdd"]) {
                   if (!(nextDoorNode is OTReferenceNode nextDoorRefNode) || nextDoorRefNode.Target.StartsWith("<./")) continue;
-                  DoDoorUpgarde((OTGroupNode)nextDoorRefNode.FindFinalTarget());
+                  DoDoorUpgrade((OTGroupNode)nextDoorRefNode.FindFinalTarget());
                 }
                 break;
               case "<rules.txt>/ships":
@@ -765,7 +765,7 @@ namespace CosmoteerModUpgrader {
                 break;
               case "<ships/terran/terran.txt>/terran/doors":
                 if (!(action["ToAdd"] is OTReferenceNode doorRefNode) || doorRefNode.Target.StartsWith("<./")) break;
-                DoDoorUpgarde((OTGroupNode)doorRefNode.FindFinalTarget());
+                DoDoorUpgrade((OTGroupNode)doorRefNode.FindFinalTarget());
                 break;
               case "<rules.txt>/ships":
                 if (action["ToAdd"] is OTReferenceNode shipRefNode)
@@ -819,7 +819,7 @@ namespace CosmoteerModUpgrader {
         Console.WriteLine($"Upgrading doors for ship '{shipNode.FileRoot.FilePath}'...");
         foreach (IOTListedNode doorNode in (OTListNode)shipNode["Doors"]) {
           if (!(doorNode is OTReferenceNode refNode) || refNode.Target.StartsWith("<./")) continue;
-          DoDoorUpgarde((OTGroupNode)refNode.FindFinalTarget());
+          DoDoorUpgrade((OTGroupNode)refNode.FindFinalTarget());
         }
       }
 
@@ -874,7 +874,7 @@ namespace CosmoteerModUpgrader {
     /// <summary>
     /// Doors only get the ID prefix and OtherIDs; there are no components to convert.
     /// </summary>
-    private static void DoDoorUpgarde(OTGroupNode doorNode) {
+    private static void DoDoorUpgrade(OTGroupNode doorNode) {
       if (!s_upgradedDoors.Add(doorNode.PathWithFile)) return;
 
       Console.WriteLine($"Upgrading door '{doorNode.FileRoot.FilePath}'...");
