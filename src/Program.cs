@@ -975,13 +975,13 @@ namespace CosmoteerModUpgrader {
                     anyMode = true;
                   }
                 }
-                int c1Index = components.LocalChildren.IndexOf(c);
-                int c2Index = indicatorsList.LocalChildren.IndexOf(indicator);
+                int componentIndex = components.LocalChildren.IndexOf(c);
+                int indicatorIndex = indicatorsList.LocalChildren.IndexOf(indicator);
                 // The new component is named after the list plus the indicator's index, for
                 // example "IndicatorsToggles2". It is inserted just before the IndicatorSprites
                 // component, so the snapshot loop never visits it.
-                string newToggleName = $"{indicatorsList.Name}Toggles{c2Index}";
-                var newComponent = (OTGroupedGroupNode)components.LocalChildren.Insert(c1Index, $"{newToggleName}{{}}\n\t\t")[0];
+                string newToggleName = $"{indicatorsList.Name}Toggles{indicatorIndex}";
+                var newComponent = (OTGroupedGroupNode)components.LocalChildren.Insert(componentIndex, $"{newToggleName}{{}}\n\t\t")[0];
                 s_ots.WriteToPath(newComponent, "Type", "MultiToggle");
                 s_ots.WriteToPath(newComponent, "Toggles", sources);
                 // An explicit MultiSourceMode wins. Otherwise the mode is Any when a weapon was
@@ -1124,9 +1124,9 @@ namespace CosmoteerModUpgrader {
       foreach (IOTGroupedNode cObj in components) {
         if (!(cObj is OTGroupNode c)) continue;
         bool requiredForWholePartOperation = s_ots.ReadOptionalFromPath(c, "RequiredForWholePartOperation", false);
-        string superType = s_ots.ReadFromPath<string>(c, "Type");
+        string componentType = s_ots.ReadFromPath<string>(c, "Type");
         // PartCrew always counts as required, even without the flag.
-        if (!requiredForWholePartOperation && superType != "PartCrew") continue;
+        if (!requiredForWholePartOperation && componentType != "PartCrew") continue;
         Console.WriteLine("Found component required for operation: " + c.Name);
         toggleList.Add(c.Name);
         // The flag is removed because IsOperational now expresses it.
