@@ -671,7 +671,7 @@ namespace CosmoteerModUpgrader {
     /// </summary>
     private static void AddModID(OTFile modTxt) {
       if (!modTxt.ExistsAtPath("ID")) {
-        var idField = (IOTNode)modTxt.LocalChildren.Insert(0, $"ID = \"{s_authorID}.{s_modID}\"\n")[0];
+        var idField = modTxt.LocalChildren.Insert(0, $"ID = \"{s_authorID}.{s_modID}\"\n")[0];
         idField.Format(OTFormatters.HumanReadable);
       }
       else {
@@ -706,7 +706,7 @@ namespace CosmoteerModUpgrader {
               // The overrides body is captured as text before the action is cleared, then
               // reattached under the name "ToAdd". The result is an Add into rules.txt under
               // "PARTICLES_<n>", which the catch-all particle replacement points to.
-              string overridesText = ((IOTNode)action["Overrides"]).GetDefiningText();
+              string overridesText = action["Overrides"].GetDefiningText();
               action.LocalChildren.Clear();
               s_ots.WriteToPath(action, "Action", "Add");
               s_ots.WriteToPath(action, "AddTo", "<rules.txt>");
@@ -923,7 +923,7 @@ namespace CosmoteerModUpgrader {
           }
           case "OperationEffects": {
             Console.WriteLine("Converting OperationEffects to ToggleEffects...");
-            ((OTFieldNode)((OTGroupedFieldNode)c["Type"])).Value = "ToggleEffects";
+            ((OTGroupedFieldNode)c["Type"]).Value = "ToggleEffects";
             c.LocalChildren.Insert(1, "Toggle = IsOperational\n\t\t\t");
             c["BecameOperationalMediaEffects"].Name = "ToggledOnMediaEffects";
             c["BecameNonOperationalMediaEffects"].Name = "ToggledOffMediaEffects";
@@ -944,7 +944,7 @@ namespace CosmoteerModUpgrader {
                 // Source names a sibling component. A weapon source is replaced by the weapon's
                 // AmmoStorage. When the part also has a component called "AmmoStorage", both are
                 // combined into Sources and handled by the block below.
-                var sourceComponent = (OTGroupNode)components[((OTFieldNode)sourceNode).Value];
+                var sourceComponent = (OTGroupNode)components[sourceNode.Value];
                 string sourceComponentType = s_ots.ReadFromPath<string>(sourceComponent, "Type");
                 if (sourceComponentType == "TurretWeapon" || sourceComponentType == "BeamWeapon") {
                   string ammoStorage = s_ots.ReadFromPath<string>(sourceComponent, "AmmoStorage");
@@ -954,7 +954,7 @@ namespace CosmoteerModUpgrader {
                     s_ots.WriteToPath(indicator, "Sources", multiSources);
                   }
                   else {
-                    ((OTFieldNode)sourceNode).Value = ammoStorage;
+                    sourceNode.Value = ammoStorage;
                   }
                 }
               }
@@ -1012,7 +1012,7 @@ namespace CosmoteerModUpgrader {
             var effectsComponent = (OTGroupNode)components.LocalChildren.Insert(converterIndex + 1, $"{c.Name}_ConvertEffects\n{{Type=TriggeredEffects\nTrigger={c.Name}}}\n\n\t\t")[0];
             // The removed node is re-added from its defining text, then renamed from
             // ConvertAmmoMediaEffects to MediaEffects.
-            convertEffects = effectsComponent.LocalChildren.Add(((IOTNode)convertEffects).GetDefiningText())[0];
+            convertEffects = effectsComponent.LocalChildren.Add(convertEffects.GetDefiningText())[0];
             convertEffects.Name = "MediaEffects";
             effectsComponent.Format(OTFormatters.HumanReadable);
             break;
@@ -1079,7 +1079,7 @@ namespace CosmoteerModUpgrader {
             if (c.ExistsAtPath("Trigger")) continue;
             var chainedToNode = (OTGroupedFieldNode)c["ChainedTo"];
             int index = c.LocalChildren.IndexOf(chainedToNode);
-            ((IOTNode)c.LocalChildren.Insert(index + 1, $"Trigger = {((OTFieldNode)chainedToNode).Value}\n\t\t\t")[0]).Format(OTFormatters.HumanReadable);
+            c.LocalChildren.Insert(index + 1, $"Trigger = {chainedToNode.Value}\n\t\t\t")[0].Format(OTFormatters.HumanReadable);
             break;
           }
           // Plain Toggle components are removed entirely. Removing from the live list is possible
@@ -1089,7 +1089,7 @@ namespace CosmoteerModUpgrader {
             break;
           }
           case "MultiOperationalPrerequisite": {
-            ((OTFieldNode)((OTGroupedFieldNode)c["Type"])).Value = "MultiToggle";
+            ((OTGroupedFieldNode)c["Type"]).Value = "MultiToggle";
             c["Prerequisites"].Name = "Toggles";
             break;
           }
@@ -1139,11 +1139,11 @@ namespace CosmoteerModUpgrader {
       Console.WriteLine("Adding IsOperational component...");
       // IsOperational is placed first among the components. The second loop below visits it, but
       // its type MultiToggle is not in the list, so it is never linked to itself.
-      var newComponent = (IOTGroupedNode)components.LocalChildren.Insert(0, "IsOperational{}\n\t\t")[0];
+      var newComponent = components.LocalChildren.Insert(0, "IsOperational{}\n\t\t")[0];
       s_ots.WriteToPath(newComponent, "Type", "MultiToggle");
       s_ots.WriteToPath(newComponent, "Toggles", toggleList);
       s_ots.WriteToPath(newComponent, "Mode", "All");
-      ((IOTNode)newComponent).Format(OTFormatters.HumanReadable);
+      newComponent.Format(OTFormatters.HumanReadable);
 
       Console.WriteLine("Hooking up operational-only components to IsOperational component...");
       foreach (IOTGroupedNode cObj in components.LocalChildren) {
@@ -1155,7 +1155,7 @@ namespace CosmoteerModUpgrader {
           Console.WriteLine($"Hooking component {c.Name} up to the IsOperational component...");
           var operationalToggle = (OTGroupedFieldNode)c["OnlyWhenOperational"];
           operationalToggle.Name = "OperationalToggle";
-          ((OTFieldNode)operationalToggle).Value = "IsOperational";
+          operationalToggle.Value = "IsOperational";
           continue;
         }
 
@@ -1178,7 +1178,7 @@ namespace CosmoteerModUpgrader {
       Console.WriteLine("Adding CommandProvider component...");
       // Inserted at position 0, so it ends up ahead of IsOperational. It is linked to
       // IsOperational only when that component exists.
-      var newComponent = (IOTGroupedNode)components.LocalChildren.Insert(0, "CommandProvider{}\n\t\t")[0];
+      var newComponent = components.LocalChildren.Insert(0, "CommandProvider{}\n\t\t")[0];
       s_ots.WriteToPath(newComponent, "Type", "CommandProvider");
       if (components.ExistsAtPath("IsOperational")) s_ots.WriteToPath(newComponent, "OperationalToggle", "IsOperational");
       newComponent.Format(OTFormatters.HumanReadable);
@@ -1193,7 +1193,7 @@ namespace CosmoteerModUpgrader {
 
       if (partNode.LocalChildren.Contains("CrewUIStats")) {
         var crewStats = (OTGroupedGroupNode)partNode.LocalChildren["CrewUIStats"];
-        var newComponent = (IOTGroupedNode)components.LocalChildren.Insert(0, crewStats.GetBodyText() + "\n\t\t")[0];
+        var newComponent = components.LocalChildren.Insert(0, crewStats.GetBodyText() + "\n\t\t")[0];
         s_ots.WriteToPath(newComponent, "Type", "UIStats");
         s_ots.WriteToPath(newComponent, "Stat", "Crew");
         newComponent.Format(OTFormatters.HumanReadable);
@@ -1204,7 +1204,7 @@ namespace CosmoteerModUpgrader {
       // component.
       if (partNode.LocalChildren.Contains("PowerUIStats")) {
         var powerStats = (OTGroupedGroupNode)partNode.LocalChildren["PowerUIStats"];
-        var newComponent = (IOTGroupedNode)components.LocalChildren.Insert(0, powerStats.GetBodyText() + "\n\t\t")[0];
+        var newComponent = components.LocalChildren.Insert(0, powerStats.GetBodyText() + "\n\t\t")[0];
         s_ots.WriteToPath(newComponent, "Type", "UIStats");
         s_ots.WriteToPath(newComponent, "Stat", "Power");
         newComponent.Format(OTFormatters.HumanReadable);
@@ -1226,7 +1226,7 @@ namespace CosmoteerModUpgrader {
           string nextSpriteText = ((OTGroupNode)nextSpriteObj).GetBodyText().Trim();
           // Inserting at the running index i keeps the list order: the first sprite becomes
           // component 0.
-          var spriteChild = (IOTGroupedNode)components.LocalChildren.Insert(i, $"BlueprintBlendSprite{i}\n\t\t{nextSpriteText}\n\t\t")[0];
+          var spriteChild = components.LocalChildren.Insert(i, $"BlueprintBlendSprite{i}\n\t\t{nextSpriteText}\n\t\t")[0];
           s_ots.WriteToPath(spriteChild, "Type", "BlueprintBlendSprite");
           i++;
         }
@@ -1240,7 +1240,7 @@ namespace CosmoteerModUpgrader {
         int i = 0;
         foreach (var nextSpriteObj in spritesList) {
           string nextSpriteText = ((OTGroupNode)nextSpriteObj).GetBodyText().Trim();
-          var spriteChild = (IOTGroupedNode)components.LocalChildren.Insert(i, $"BlueprintSprite{i}\n\t\t{nextSpriteText}\n\t\t")[0];
+          var spriteChild = components.LocalChildren.Insert(i, $"BlueprintSprite{i}\n\t\t{nextSpriteText}\n\t\t")[0];
           s_ots.WriteToPath(spriteChild, "Type", "BlueprintSprite");
           i++;
         }
